@@ -577,7 +577,7 @@ namespace LanleFen.Core
                             Rechazo = "tamano no calza: servidor " + (existente + restoServidor.Value) + " vs manifiesto " + m.Bytes,
                         };
 
-                    using (var fs = new FileStream(parcial, existente == 0 ? FileMode.Create : FileMode.Append,
+                    using (var fs = new FileStream(parcial, existente == 0 ? FileMode.Create : FileMode.Open,
                                FileAccess.ReadWrite, FileShare.Read, Buffer))
                     {
                         if (existente > 0) HashearExistente(fs, sha, existente);
