@@ -61,7 +61,7 @@ namespace LanleFen.Core
                     lector.ReadUInt16();
                     if (lector.ReadUInt16() != 0x0002) return Veredicto.SinFirma; // WIN_CERT_TYPE_PKCS_SIGNED_DATA
                     var cms = new SignedCms();
-                    cms.Decode(LeerExacto(lector, largoCert - 8));
+                    cms.Decode(lector.ReadBytes(largoCert - 8));
                     try { cms.CheckSignature(true); }
                     catch (CryptographicException) { return Veredicto.FirmaInvalida; }
 
@@ -92,13 +92,6 @@ namespace LanleFen.Core
             {
                 return Veredicto.Error;
             }
-        }
-
-        private static byte[] LeerExacto(BinaryReader lector, int n)
-        {
-            byte[] datos = lector.ReadBytes(n);
-            if (datos.Length != n) throw new EndOfStreamException();
-            return datos;
         }
 
         /// <summary>Pasa por el hash los bytes [desde, hasta) del archivo, de a trozos.</summary>
