@@ -235,8 +235,7 @@ namespace LanleFen.Core
                         "no se pudo renombrar el .parcial: " + Mensaje(e));
                 }
 
-                // The renamed file is opened and checked again from disk. Only this path returns a
-                // result that holds the file open.
+                // The renamed file is opened and checked again from disk.
                 return VerificarFinal(final, m, out _);
             }
         }
@@ -756,7 +755,7 @@ namespace LanleFen.Core
                 resultado.Retencion = fs;
                 // On success the open handle moves into Retencion and the caller owns it; clearing
                 // fs keeps the finally block from closing it and deleting the file.
-                fs = null; // el archivo queda abierto en el resultado; lo suelta quien llama
+                fs = null;
                 return resultado;
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
